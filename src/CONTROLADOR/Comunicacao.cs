@@ -62,12 +62,9 @@ namespace CONTROLADOR
                 {
                     usbDeviceDesconectado();
                 }
-
-                // Handlers are attached only on first connection, because reconexao creates a new
-                // USBLib without them.
-                usb.deviceAddedEvent = usbDeviceConectado;
-                usb.deviceRemovedEvent = usbDeviceDesconectado;
             }
+            usb.deviceAddedEvent = usbDeviceConectado;
+            usb.deviceRemovedEvent = usbDeviceDesconectado;
         }
 
         public bool dispositivoDisponivel()

@@ -106,5 +106,19 @@ namespace Etiqueta.Tests
             ((Button)Controle("buttonDebug")).PerformClick();
             Assert.StartsWith("100 7 200" + Environment.NewLine, Controle("textBoxDebug").Text);
         }
+
+        [Fact]
+        public void InstrumentoLigadoDepoisDeUmaReconexaoTemSeuModeloLido()
+        {
+            Conecta('g');
+            AbreForm();
+            File.Delete(Path.Combine(pasta, "instrumento.hid"));
+            // Within two polls of the watcher.
+            Assert.True(Espera(() => !form.comunicacao.dispositivoDisponivel(), 6500));
+            // No reply: enviaPacote reconnects through a new USBLib.
+            Assert.Equal(TipoResposta.SEM_RESPOSTA, form.comunicacao.solicitaSaidaModoEscravo());
+            Conecta('l');
+            Assert.True(Espera(() => form.testadorModelo == (byte)'l', 8000));
+        }
     }
 }
