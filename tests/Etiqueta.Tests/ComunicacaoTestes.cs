@@ -120,5 +120,24 @@ namespace Etiqueta.Tests
             Conecta('l');
             Assert.True(Espera(() => form.testadorModelo == (byte)'l', 8000));
         }
+
+        [Fact]
+        public void RespostaDeOutroModeloContaComoSemResposta()
+        {
+            Conecta('h');
+            AbreForm();
+            form.comunicacao.pacoteEnviar[1] = (byte)'o';
+            Assert.Equal(TipoResposta.SEM_RESPOSTA, form.comunicacao.solicitaRespostaEquipamento(Testador.GBT7200, 1));
+            Assert.Equal(TipoResposta.ACK, form.comunicacao.solicitaRespostaEquipamento(Testador.HGI7000, 1));
+        }
+
+        [Fact]
+        public void SemInstrumentoUmaRodadaNaoReconecta()
+        {
+            AbreForm();
+            USB.USBLib usb = form.comunicacao.usb;
+            Assert.Equal(TipoResposta.SEM_RESPOSTA, form.comunicacao.solicitaRespostaEquipamento(1));
+            Assert.Same(usb, form.comunicacao.usb);
+        }
     }
 }
