@@ -42,7 +42,7 @@ namespace USB
         /// </summary>
         public byte[] inputReportBuffer = new byte[65];
         public bool leituraTimeout = false;
-        private bool lerSyncRunning = false;
+        private volatile bool lerSyncRunning = false;
         private readonly ILogger log;
 
         public enum StatusPacoteLeitura
@@ -59,7 +59,7 @@ namespace USB
         public StatusPacoteLeitura statusPacoteLeitura = StatusPacoteLeitura.AGUARDANDO;
 
         private Thread leituraUSBThread;
-        public bool dispositivoConectado = false;
+        public volatile bool dispositivoConectado = false;
         public byte statusTransmissaoPacote = 0;
 
 
@@ -79,7 +79,7 @@ namespace USB
         /// Written by EnviaDados, by its timeout callback and by Comunicacao; enviaPacoteUSB
         /// busy-waits until it leaves ENVIANDO_PACOTE.
         /// </summary>
-        public StatusTransmissao statusTransmissao;
+        public volatile StatusTransmissao statusTransmissao;
 
         private CancellationTokenSource readcts;
 
@@ -357,7 +357,7 @@ namespace USB
             {
                 FindTheHid();
                 if (dispositivoConectado)
-                    if (deviceRemovedEvent != null) deviceAddedEvent();
+                    if (deviceAddedEvent != null) deviceAddedEvent();
             }
         }
 
@@ -380,8 +380,8 @@ namespace USB
             lerSyncRunning = true;
             try
             {
-                // Reads one 65-byte report into the shared inputReportBuffer, which a later read
-                // overwrites.
+                // Reads one 65-byte report into the shared inputReportBuffer, which the next read
+                // overwrites once the consumer has copied it.
                 await readFileStream.ReadAsync(inputReportBuffer, 0, inputReportBuffer.Length, cts.Token);
             }
             catch(System.Exception)
@@ -426,7 +426,7 @@ namespace USB
 
                 try
                 {
-                    await writeFileStream.WriteAsync(outputReportBuffer, 0, outputReportBuffer.Length, cts.Token);
+                    await writeFileStream.WriteAsync(outputReportBuffer, 0, outputReportBuffer.Length, cts.Token).ConfigureAwait(false);
                     cts.Dispose();
                     
                     // If the timeout callback already ran, its status is kept instead of being
@@ -456,7 +456,7 @@ namespace USB
 
         /// <summary>
         /// Read loop: issues one read at a time and spins until it completes, then marks a report
-        /// available unless the read failed.
+        /// available unless the read failed, and waits until the consumer has copied it.
         /// </summary>
         public void threadLeUSB()
         {
@@ -480,6 +480,16 @@ namespace USB
                 if (statusPacoteLeitura != StatusPacoteLeitura.DISPOSITIVO_DESCONECTADO)
                 {
                     statusPacoteLeitura = StatusPacoteLeitura.DISPONIVEL_LEITURA;
+                }
+
+                while (statusPacoteLeitura == StatusPacoteLeitura.DISPONIVEL_LEITURA)
+                {
+                    if (dispositivoConectado == false)
+                    {
+                        statusPacoteLeitura = StatusPacoteLeitura.DISPOSITIVO_DESCONECTADO;
+                        return;
+                    }
+                    Thread.Sleep(1);
                 }
             }
         }

@@ -103,8 +103,31 @@ namespace Etiqueta.Tests
             AbreForm();
             ((NumericUpDown)Controle("numericUpDownTx1")).Value = 7;
             ((NumericUpDown)Controle("numericUpDownTx2")).Value = 200;
+            var relogio = System.Diagnostics.Stopwatch.StartNew();
             ((Button)Controle("buttonDebug")).PerformClick();
             Assert.StartsWith("100 7 200" + Environment.NewLine, Controle("textBoxDebug").Text);
+            // Not held back until the 1 s write timeout by a continuation queued to the window's thread.
+            Assert.True(relogio.ElapsedMilliseconds < 1000, relogio.ElapsedMilliseconds + " ms");
+        }
+
+        [Fact]
+        public void RelatorioAindaNaoCopiadoNaoESobrescritoPeloSeguinte()
+        {
+            Conecta('h');
+            AbreForm();
+            USB.USBLib usb = form.comunicacao.usb;
+            // Two replies in a row, before the first one is copied.
+            foreach (byte tx1 in new byte[] { 1, 2 })
+            {
+                usb.EnviaDados(new byte[] { (byte)'d', tx1, 0 });
+                Assert.True(Espera(() => usb.statusTransmissao == USB.USBLib.StatusTransmissao.PACOTE_ENVIADO, 2000));
+            }
+            Thread.Sleep(200);
+            Assert.Equal(USB.USBLib.StatusPacoteLeitura.DISPONIVEL_LEITURA, usb.statusPacoteLeitura);
+            Assert.Equal(1, usb.inputReportBuffer[2]);
+            usb.statusPacoteLeitura = USB.USBLib.StatusPacoteLeitura.AGUARDANDO;
+            Assert.True(Espera(() => usb.statusPacoteLeitura == USB.USBLib.StatusPacoteLeitura.DISPONIVEL_LEITURA, 2000));
+            Assert.Equal(2, usb.inputReportBuffer[2]);
         }
 
         [Fact]
