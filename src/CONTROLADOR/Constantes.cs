@@ -103,11 +103,15 @@ namespace CONTROLADOR
         }
 
         /// <summary>
-        /// Reads the index-th occurrence of each child path under node. Absent paths fall back to
+        /// Reads each child path under the index-th occurrence of node. Absent paths fall back to
         /// defaults, and text that does not parse makes the Convert call throw.
         /// </summary>
         public void extraiXML(XmlDocument doc, string node, int index)
         {
+            // The child paths are read under that one occurrence, so a child that an earlier
+            // occurrence lacks does not shift the later ones.
+            node = "(" + node + ")[" + (index + 1).ToString() + "]";
+            index = 0;
             inicio = Utils.XMLextraiBool(doc, node + "/inicioAuto", index, false);
             instrucao = Utils.XMLextraiString(doc, node + "/instrucao", index, "");
             imagem = Utils.XMLextraiString(doc, node + "/imagem", index, "");
