@@ -45,7 +45,7 @@ namespace Etiqueta
                 labelEnvio.Text = "Instrumento desconectado";
                 return;
             }
-            if (comunicacao.enviaConfigucacaoImpressaoEtiqueta(new ConfigEnsaio { testador = testadorModelo }, Encoding.Default.GetBytes(textBoxEtiqueta.Text)))
+            if (comunicacao.enviaConfiguracaoImpressaoEtiqueta(new ConfigEnsaio { testador = testadorModelo }, Encoding.Default.GetBytes(textBoxEtiqueta.Text)))
                 labelEnvio.Text = "Configuração enviada";
             else
                 labelEnvio.Text = "Falha no envio";

@@ -216,7 +216,7 @@ namespace CONTROLADOR
 
         }
 
-        public bool enviaConfigucacaoImpressaoEtiqueta(ConfigEnsaio ensaio, byte[] txt)
+        public bool enviaConfiguracaoImpressaoEtiqueta(ConfigEnsaio ensaio, byte[] txt)
         {
             int k, stat;
             // 61 text bytes fit per packet, after model, 'b' and sequence number. Example: 130
