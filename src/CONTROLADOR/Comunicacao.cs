@@ -331,8 +331,7 @@ namespace CONTROLADOR
         {
             pacoteEnviar[0] = form1.testadorModelo;
             pacoteEnviar[1] = (byte)'o';
-            int resposta = solicitaRespostaEquipamento(3);
-            return resposta;
+            return solicitaRespostaEquipamento(3);
         }
 
         public int solicitaVersaoNumSerie(ref byte modelo, ref int versao, ref int numSerie)

@@ -421,8 +421,7 @@ namespace USB
                 // After 1 second the token fires OnWriteTimeout, which sets ESCRITA_TIMEOUT and
                 // ends the caller's wait.
                 cts.CancelAfter(1000);
-                Action onWriteTimeoutAction = OnWriteTimeout;
-                cts.Token.Register(onWriteTimeoutAction);
+                cts.Token.Register(OnWriteTimeout);
 
                 try
                 {
