@@ -307,21 +307,21 @@ namespace CONTROLADOR
             {
                 // The reply type comes from the ASCII letter in byte 1; an unknown letter counts
                 // as no reply.
-                if (pacoteRecebido[1] == (byte)'a') return TipoResposta.ACK;
-                else if (pacoteRecebido[1] == (byte)'r') return TipoResposta.RESULTADO_MEDIDA;
-                else if (pacoteRecebido[1] == (byte)'m') return TipoResposta.LEITURAS;
-                else if (pacoteRecebido[1] == (byte)'e')
+                if (pacoteRecebido[1] == 'a') return TipoResposta.ACK;
+                else if (pacoteRecebido[1] == 'r') return TipoResposta.RESULTADO_MEDIDA;
+                else if (pacoteRecebido[1] == 'm') return TipoResposta.LEITURAS;
+                else if (pacoteRecebido[1] == 'e')
                 {
                     codErroRecebido = pacoteRecebido[2];
                     return TipoResposta.ERRO;
                 }
-                else if (pacoteRecebido[1] == (byte)'p') return TipoResposta.RESULTADO_EEPROM;
-                else if (pacoteRecebido[1] == (byte)'j') return TipoResposta.QUANT_RESULTADO_EEPROM;
-                else if (pacoteRecebido[1] == (byte)'k') return TipoResposta.RELES_RESET;
-                else if (pacoteRecebido[1] == (byte)'w') return TipoResposta.SCANNER_RESET;
-                else if (pacoteRecebido[1] == (byte)'i') return TipoResposta.INTERROMPEU_MEDIDA;
-                else if (pacoteRecebido[1] == (byte)'v') return TipoResposta.VERSAO_NUM_SERIE;
-                else if (pacoteRecebido[1] == (byte)'s') return TipoResposta.RESULTADO_A_ENVIAR;
+                else if (pacoteRecebido[1] == 'p') return TipoResposta.RESULTADO_EEPROM;
+                else if (pacoteRecebido[1] == 'j') return TipoResposta.QUANT_RESULTADO_EEPROM;
+                else if (pacoteRecebido[1] == 'k') return TipoResposta.RELES_RESET;
+                else if (pacoteRecebido[1] == 'w') return TipoResposta.SCANNER_RESET;
+                else if (pacoteRecebido[1] == 'i') return TipoResposta.INTERROMPEU_MEDIDA;
+                else if (pacoteRecebido[1] == 'v') return TipoResposta.VERSAO_NUM_SERIE;
+                else if (pacoteRecebido[1] == 's') return TipoResposta.RESULTADO_A_ENVIAR;
                 else return TipoResposta.SEM_RESPOSTA;
             }
             else return TipoResposta.SEM_RESPOSTA;
