@@ -141,7 +141,7 @@ namespace Etiqueta.Tests
             // No reply: enviaPacote reconnects through a new USBLib.
             Assert.Equal(TipoResposta.SEM_RESPOSTA, form.comunicacao.solicitaSaidaModoEscravo());
             Conecta('l');
-            Assert.True(Espera(() => form.testadorModelo == (byte)'l', 8000));
+            Assert.True(Espera(() => form.testadorModelo == 'l', 8000));
         }
 
         [Fact]
